@@ -1,0 +1,9 @@
+namespace SnailPrinter.Ui
+{
+    internal enum ServiceState
+    {
+        Stopped,
+        Listening,
+        PortInUse
+    }
+}
