@@ -60,7 +60,7 @@ namespace SnailPrinter.Tests
     {
         private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
 
-        public BillServer(byte[] body, string contentType = "application/pdf")
+        public BillServer(byte[] body, string contentType = "application/pdf", string status = "200 OK")
         {
             _listener.Start();
             Task.Run(async () =>
@@ -72,7 +72,7 @@ namespace SnailPrinter.Tests
                     {
                         var reader = new StreamReader(stream, Encoding.ASCII);
                         while (!string.IsNullOrEmpty(reader.ReadLine())) { }
-                        byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: " + contentType
+                        byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 " + status + "\r\nContent-Type: " + contentType
                             + "\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
                         stream.Write(head, 0, head.Length);
                         stream.Write(body, 0, body.Length);
