@@ -92,10 +92,12 @@ namespace Windows.Data.Pdf
     internal sealed class PdfDocument
     {
         private static readonly Regex PageSizeLine = new Regex(
-            @"^Page\s+\d+\s+size:\s+([\d.]+)\s+x\s+([\d.]+)\s+pts", RegexOptions.Multiline);
+            @"^Page\s+\d+\s+size:\s+([\d.]+)\s+x\s+([\d.]+)\s+pts(?:.*\nPage\s+\d+\s+rot:\s+(\d+))?",
+            RegexOptions.Multiline);
 
         private readonly byte[] _pdf;
         private readonly List<Foundation.Size> _sizes = new List<Foundation.Size>();
+        private readonly List<bool> _sideways = new List<bool>();
 
         private PdfDocument(byte[] pdf)
         {
@@ -115,25 +117,30 @@ namespace Windows.Data.Pdf
             foreach (Match match in PageSizeLine.Matches(info))
             {
                 // 1 pt = 1/72 英寸，换成 Windows 给出的 DIP（1/96 英寸）
-                document._sizes.Add(new Foundation.Size(
-                    double.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture) * 96.0 / 72.0,
-                    double.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture) * 96.0 / 72.0));
+                double width = double.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture) * 96.0 / 72.0;
+                double height = double.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture) * 96.0 / 72.0;
+                // pdfinfo 给的是未旋转的页面框，Windows.Data.Pdf 给的是按 /Rotate 旋转后的尺寸
+                bool sideways = match.Groups[3].Success && int.Parse(match.Groups[3].Value) % 180 == 90;
+                document._sizes.Add(sideways ? new Foundation.Size(height, width) : new Foundation.Size(width, height));
+                document._sideways.Add(sideways);
             }
             return document;
         }
 
-        public PdfPage GetPage(uint index) => new PdfPage(_pdf, index, _sizes[(int)index]);
+        public PdfPage GetPage(uint index) => new PdfPage(_pdf, index, _sizes[(int)index], _sideways[(int)index]);
     }
 
     internal sealed class PdfPage : IDisposable
     {
         private readonly byte[] _pdf;
         private readonly uint _index;
+        private readonly bool _sideways;
 
-        internal PdfPage(byte[] pdf, uint index, Foundation.Size size)
+        internal PdfPage(byte[] pdf, uint index, Foundation.Size size, bool sideways)
         {
             _pdf = pdf;
             _index = index;
+            _sideways = sideways;
             Size = size;
         }
 
@@ -142,9 +149,10 @@ namespace Windows.Data.Pdf
         public async Task RenderToStreamAsync(InMemoryRandomAccessStream output, PdfPageRenderOptions options)
         {
             uint number = _index + 1;
-            byte[] png = await Poppler.RunAsync("pdftoppm",
-                $"-f {number} -l {number} -png -scale-to-x {options.DestinationWidth} -scale-to-y {options.DestinationHeight} -",
-                _pdf);
+            // pdftoppm 的缩放尺寸按未旋转的页面框计
+            uint x = _sideways ? options.DestinationHeight : options.DestinationWidth;
+            uint y = _sideways ? options.DestinationWidth : options.DestinationHeight;
+            byte[] png = await Poppler.RunAsync("pdftoppm", $"-f {number} -l {number} -png -scale-to-x {x} -scale-to-y {y} -", _pdf);
             output.Content.Write(png, 0, png.Length);
         }
 

@@ -1,13 +1,16 @@
 #!/usr/bin/env bash
-# 宿主机替身：安装程序与测试所需的 Debian 包，启动 cupsd 并添加虚拟 PDF 打印机（票据打印机的替身，
-# 每页打印结果落在 $HOME/PDF），建好 Windows 本来就有的注册表启动项键。以 root 运行，可重复执行。
+# 宿主机替身：安装程序与测试所需的 Debian 包，编译 winspool.drv 替身，启动 cupsd 并添加虚拟 PDF 打印机
+# （票据打印机的替身，每页打印结果落在 $HOME/PDF），建好 Windows 本来就有的注册表启动项键。以 root 运行，可重复执行。
 set -euo pipefail
 packages="mono-runtime mono-devel libmono-system-windows-forms4.0-cil libmono-system-net-http4.0-cil
-  libmono-system-drawing4.0-cil libgdiplus xvfb xauth cups printer-driver-cups-pdf poppler-utils fonts-wqy-microhei"
+  libmono-system-drawing4.0-cil libgdiplus xvfb xauth cups printer-driver-cups-pdf poppler-utils fonts-wqy-microhei gcc libcups2-dev"
 if ! dpkg -s $packages >/dev/null 2>&1; then
   apt-get update -q
   DEBIAN_FRONTEND=noninteractive apt-get install -y -q --no-install-recommends $packages
 fi
+gcc -shared -fPIC -O2 -Wl,-soname,libwinspool.drv.so -o /usr/local/lib/libwinspool.drv.so \
+  "$(dirname "$0")/winspool.c" -lcups
+ldconfig
 pgrep -x cupsd >/dev/null || cupsd
 for _ in $(seq 30); do lpstat -r >/dev/null 2>&1 && break; sleep 1; done
 if ! lpstat -p SnailBillPrinter >/dev/null 2>&1; then

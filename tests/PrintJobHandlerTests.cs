@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.Drawing.Printing;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
@@ -42,6 +44,41 @@ namespace SnailPrinter.Tests
                 var ex = await Assert.ThrowsAsync<PdfDownloadException>(
                     () => PrintJobHandler.HandleAsync(Request("2002", bill.Url)));
                 Assert.Equal("服务端返回的不是 PDF：登录已过期", ex.Message);
+            }
+        }
+
+        [Fact]
+        public async Task RefusesAPausedPrinterAndPrintsNothing()
+        {
+            string printer = new PrinterSettings().PrinterName;
+            Cups("cupsdisable", printer);
+            try
+            {
+                using (var bill = new BillServer(TestPdf.Build((226.77, 283.46))))
+                {
+                    var ex = await Assert.ThrowsAsync<PrinterUnavailableException>(
+                        () => PrintJobHandler.HandleAsync(Request("2003", bill.Url)));
+                    Assert.Equal("默认打印机「" + printer + "」已暂停，请恢复后再打印", ex.Message);
+                }
+                Assert.Equal("", Cups("lpstat", "-o " + printer));
+            }
+            finally
+            {
+                Cups("cancel", "-a " + printer);
+                Cups("cupsenable", printer);
+            }
+        }
+
+        private static string Cups(string tool, string arguments)
+        {
+            using (var process = Process.Start(new ProcessStartInfo(tool, arguments)
+            {
+                UseShellExecute = false, RedirectStandardOutput = true
+            }))
+            {
+                string output = process.StandardOutput.ReadToEnd().Trim();
+                process.WaitForExit();
+                return output;
             }
         }
     }
