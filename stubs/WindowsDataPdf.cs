@@ -96,15 +96,14 @@ namespace Windows.Data.Pdf
             RegexOptions.Multiline);
 
         private readonly byte[] _pdf;
-        private readonly List<Foundation.Size> _sizes = new List<Foundation.Size>();
-        private readonly List<bool> _sideways = new List<bool>();
+        private readonly List<(Foundation.Size Size, bool Sideways)> _pages = new List<(Foundation.Size, bool)>();
 
         private PdfDocument(byte[] pdf)
         {
             _pdf = pdf;
         }
 
-        public uint PageCount => (uint)_sizes.Count;
+        public uint PageCount => (uint)_pages.Count;
 
         public static async Task<PdfDocument> LoadFromStreamAsync(InMemoryRandomAccessStream stream)
         {
@@ -121,13 +120,12 @@ namespace Windows.Data.Pdf
                 double height = double.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture) * 96.0 / 72.0;
                 // pdfinfo 给的是未旋转的页面框，Windows.Data.Pdf 给的是按 /Rotate 旋转后的尺寸
                 bool sideways = match.Groups[3].Success && int.Parse(match.Groups[3].Value) % 180 == 90;
-                document._sizes.Add(sideways ? new Foundation.Size(height, width) : new Foundation.Size(width, height));
-                document._sideways.Add(sideways);
+                document._pages.Add((sideways ? new Foundation.Size(height, width) : new Foundation.Size(width, height), sideways));
             }
             return document;
         }
 
-        public PdfPage GetPage(uint index) => new PdfPage(_pdf, index, _sizes[(int)index], _sideways[(int)index]);
+        public PdfPage GetPage(uint index) => new PdfPage(_pdf, index, _pages[(int)index].Size, _pages[(int)index].Sideways);
     }
 
     internal sealed class PdfPage : IDisposable

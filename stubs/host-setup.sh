@@ -8,9 +8,11 @@ if ! dpkg -s $packages >/dev/null 2>&1; then
   apt-get update -q
   DEBIAN_FRONTEND=noninteractive apt-get install -y -q --no-install-recommends $packages
 fi
-gcc -shared -fPIC -O2 -Wl,-soname,libwinspool.drv.so -o /usr/local/lib/libwinspool.drv.so \
-  "$(dirname "$0")/winspool.c" -lcups
-ldconfig
+winspool="$(dirname "$0")/winspool.c"
+if [ "$winspool" -nt /usr/local/lib/libwinspool.drv.so ]; then
+  gcc -shared -fPIC -O2 -Wl,-soname,libwinspool.drv.so -o /usr/local/lib/libwinspool.drv.so "$winspool" -lcups
+  ldconfig
+fi
 pgrep -x cupsd >/dev/null || cupsd
 for _ in $(seq 30); do lpstat -r >/dev/null 2>&1 && break; sleep 1; done
 if ! lpstat -p SnailBillPrinter >/dev/null 2>&1; then

@@ -5,6 +5,7 @@
  */
 #include <cups/cups.h>
 #include <errno.h>
+#include <iconv.h>
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
@@ -55,28 +56,20 @@ static const struct
     {"shutdown", PRINTER_STATUS_NOT_AVAILABLE},
 };
 
-/* UTF-16 的打印机名转成 CUPS 用的 UTF-8。 */
+/* UTF-16 的打印机名转成 CUPS 用的 UTF-8；无法转换时返回 NULL。 */
 static char *utf16_to_utf8(const uint16_t *text)
 {
     size_t length = 0;
     while (text[length]) length++;
-    char *out = malloc(length * 3 + 1), *p = out;
-    for (size_t i = 0; i < length; i++)
+    size_t in_left = length * 2, out_left = length * 3;
+    char *in = (char *)text, *out = malloc(out_left + 1), *p = out;
+    iconv_t cd = iconv_open("UTF-8", "UTF-16LE");
+    size_t done = iconv(cd, &in, &in_left, &p, &out_left);
+    iconv_close(cd);
+    if (done == (size_t)-1)
     {
-        uint32_t c = text[i];
-        if (c >= 0xD800 && c < 0xDC00 && text[i + 1] >= 0xDC00 && text[i + 1] < 0xE000)
-            c = 0x10000 + ((c - 0xD800) << 10) + (text[++i] - 0xDC00);
-        if (c < 0x80) *p++ = (char)c;
-        else if (c < 0x800) { *p++ = (char)(0xC0 | c >> 6); *p++ = (char)(0x80 | (c & 0x3F)); }
-        else if (c < 0x10000)
-        {
-            *p++ = (char)(0xE0 | c >> 12); *p++ = (char)(0x80 | (c >> 6 & 0x3F)); *p++ = (char)(0x80 | (c & 0x3F));
-        }
-        else
-        {
-            *p++ = (char)(0xF0 | c >> 18); *p++ = (char)(0x80 | (c >> 12 & 0x3F));
-            *p++ = (char)(0x80 | (c >> 6 & 0x3F)); *p++ = (char)(0x80 | (c & 0x3F));
-        }
+        free(out);
+        return NULL;
     }
     *p = 0;
     return out;
@@ -86,7 +79,7 @@ static uint32_t reason_status(const char *reason, size_t length)
 {
     static const char *suffixes[] = {"-report", "-warning", "-error"};
     int is_error = 0;
-    for (size_t i = 0; i < 3; i++)
+    for (size_t i = 0; i < sizeof suffixes / sizeof suffixes[0]; i++)
     {
         size_t n = strlen(suffixes[i]);
         if (length > n && strncmp(reason + length - n, suffixes[i], n) == 0)
