@@ -81,6 +81,11 @@ namespace SnailPrinter.Tests
                 string reply = await AskAsync("{\"command\":\"jmreport\",\"data\":{\"id\":1002,\"url\":\"" + bill.Url + "\"}}");
                 Assert.Equal("{\"command\":\"jmreport\",\"data\":\"{\\\"id\\\":\\\"1002\\\",\\\"message\\\":"
                     + "\\\"服务端返回的不是 PDF：票据不存在\\\",\\\"success\\\":false}\"}", reply);
+
+                // Over one 8 KiB receive chunk, with the id's first character split across the boundary.
+                string head = "{\"command\":\"jmreport\",\"data\":{\"pad\":\"";
+                reply = await AskAsync(head + new string('a', 8191 - head.Length - 8) + "\",\"id\":\"单据一\",\"url\":\"" + bill.Url + "\"}}");
+                Assert.Contains("{\\\"id\\\":\\\"单据一\\\",", reply);
             }
         }
 

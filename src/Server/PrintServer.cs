@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
@@ -67,6 +68,9 @@ namespace SnailPrinter.Server
             catch (HttpListenerException ex)
             {
                 listener.Close();
+                // Only a taken port or prefix is PortInUse: 32 ERROR_SHARING_VIOLATION, 183 ERROR_ALREADY_EXISTS,
+                // or the socket's address-in-use. Anything else (e.g. no right to bind) propagates as it is.
+                if (ex.ErrorCode != 32 && ex.ErrorCode != 183 && ex.ErrorCode != (int)SocketError.AddressAlreadyInUse) throw;
                 // Throw a classified exception carrying the friendly message — the
                 // caller decides how to surface it, without scraping type names.
                 throw new PortInUseException(DescribePortInUse(_port), ex);
@@ -173,6 +177,8 @@ namespace SnailPrinter.Server
         private static async Task SessionLoopAsync(WebSocket socket, CancellationToken token)
         {
             var buffer = new byte[8192];
+            var chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
+            var decoder = Encoding.UTF8.GetDecoder();
             var message = new StringBuilder();
 
             while (socket.State == WebSocketState.Open && !token.IsCancellationRequested)
@@ -198,7 +204,8 @@ namespace SnailPrinter.Server
 
                 if (result.MessageType == WebSocketMessageType.Binary) continue;
 
-                message.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+                // One decoder per session keeps a character split across two chunks whole.
+                message.Append(chars, 0, decoder.GetChars(buffer, 0, result.Count, chars, 0, result.EndOfMessage));
                 if (message.Length > MaxMessageBytes)
                 {
                     AppLog.Warn("收到超长消息，丢弃");
