@@ -13,8 +13,8 @@ if [ "$winspool" -nt /usr/local/lib/libwinspool.drv.so ]; then
   gcc -shared -fPIC -O2 -Wl,-soname,libwinspool.drv.so -o /usr/local/lib/libwinspool.drv.so "$winspool" -lcups
   ldconfig
 fi
-pgrep -x cupsd >/dev/null || cupsd
-for _ in $(seq 30); do lpstat -r >/dev/null 2>&1 && break; sleep 1; done
+pgrep -x -r R,S,D cupsd >/dev/null || cupsd
+for _ in $(seq 30); do LC_ALL=C lpstat -r 2>/dev/null | grep -qx "scheduler is running" && break; sleep 1; done
 if ! lpstat -p SnailBillPrinter >/dev/null 2>&1; then
   lpadmin -p SnailBillPrinter -E -v cups-pdf:/ -m lsb/usr/cups-pdf/CUPS-PDF_opt.ppd
 fi
