@@ -20,7 +20,7 @@ namespace SnailPrinter.Server
     {
         private const string Host = "127.0.0.1";
         private const string Path = "/printer/";
-        private const int MaxMessageBytes = 64 * 1024;
+        private const int MaxMessageChars = 64 * 1024;
 
         private readonly int _port;
         private readonly string[] _allowedOrigins;
@@ -206,7 +206,7 @@ namespace SnailPrinter.Server
 
                 // One decoder per session keeps a character split across two chunks whole.
                 message.Append(chars, 0, decoder.GetChars(buffer, 0, result.Count, chars, 0, result.EndOfMessage));
-                if (message.Length > MaxMessageBytes)
+                if (message.Length > MaxMessageChars)
                 {
                     AppLog.Warn("收到超长消息，丢弃");
                     message.Clear();
