@@ -114,7 +114,7 @@ namespace SnailPrinter.Server
 
             RenderDpi detected;
             RenderPlan plan = RenderResolution.Resolve(configured,
-                PrinterDpiProbe.TryDetect(printer, out detected) ? (RenderDpi?)detected : null);
+                PrinterDpiProbe.TryDetect(printer, out detected) ? detected : null);
 
             AppLog.Info("本次渲染分辨率 " + plan.Dpi + " dpi（" + plan.Source + "）；"
                         + "打印机「" + printer + "」，配置的打印精度 " + configured);
