@@ -32,7 +32,7 @@ namespace SnailPrinter.App
             }
         }
 
-        /// <summary>渲染分辨率档位；旧配置中的单值 renderDpi 在读取时迁移为档位。</summary>
+        /// <summary>渲染分辨率档位；旧配置中的单值 RenderDpi 在读取时迁移为档位。</summary>
         public string RenderQuality
         {
             get => RenderResolution.MigrateLegacy(_model.RenderQuality, _model.RenderDpi);

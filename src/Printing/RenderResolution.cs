@@ -110,7 +110,7 @@ namespace SnailPrinter.Printing
             return TryAssign(x, y, out dpi);
         }
 
-        /// <summary>老配置迁移：只有单值 renderDpi 时按旧行为映射为方形档位；都没有则为自动。</summary>
+        /// <summary>老配置迁移：只有单值 RenderDpi 时按旧行为映射为方形档位；都没有则为自动。</summary>
         public static string MigrateLegacy(string quality, int? legacyDpi)
         {
             if (!string.IsNullOrEmpty(quality)) return quality;
